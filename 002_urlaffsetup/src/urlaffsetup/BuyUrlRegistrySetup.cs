@@ -42,6 +42,8 @@ namespace urlaffsetup
 
         static void WriteURL(string url)
         {
+            string path=System.IO.Path.Combine(Application.StartupPath,"Buy.url");
+            System.IO.File.WriteAllText(path,"[InternetShortcut]\r\nURL="+url+"\r\n");
         }
 	}
 }

@@ -314,8 +314,8 @@ namespace RuleLabBREClient
 			}
 			else
 			{
-				if(m_folder[m_folder.Length-1] != '\\')
-					m_folder += '\\';
+				if(m_folder[m_folder.Length-1] != Path.DirectorySeparatorChar)
+					m_folder += Path.DirectorySeparatorChar;
 			}
 
 			XmlDocument xmlDoc = new XmlDocument();
