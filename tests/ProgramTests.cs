@@ -13,8 +13,8 @@ namespace RuleLab.Tests
 	{
 		static readonly string m_root = FindRoot();
 		static readonly string m_sample = Path.Combine(m_root, "stubs", "RuleLabBRE", "sample");
-		static readonly string m_breClient = Path.Combine(m_root, "001_src", "src", "BREClient", "bin", "Debug", "net48", "BREClient.exe");
-		static readonly string m_urlaffsetup = Path.Combine(m_root, "002_urlaffsetup", "src", "urlaffsetup", "bin", "Debug", "net48", "urlaffsetup.exe");
+		static readonly string m_breClient = Path.Combine(m_root, "src", "BREClient", "bin", "Debug", "net48", "BREClient.exe");
+		static readonly string m_urlaffsetup = Path.Combine(m_root, "src", "urlaffsetup", "bin", "Debug", "net48", "urlaffsetup.exe");
 		const string m_keyPath = "software/digital river/softwarepassport/talvatec technologies llc/rulelab.net server/0/values.xml";
 
 		[Fact]
