@@ -273,8 +273,8 @@ namespace RuleLabBREClient
 			}
 
 			// retrieve the root element for the data errors
-			XmlNode assignedData = xmlBREStatus.GetElementsByTagName("dataErrorMessages").Item(0);
-			XmlNodeList errorElements = assignedData.ChildNodes;
+			XmlNode dataErrorMessages = xmlBREStatus.GetElementsByTagName("dataErrorMessages").Item(0);
+			XmlNodeList errorElements = dataErrorMessages.ChildNodes;
 			if(errorElements.Count == 0)
 			{
 				errors = "Unknown error";	// hopefully this will not happen
