@@ -191,10 +191,10 @@ namespace RuleLabBREClient
 				XmlNodeList elements = missingData[i].ChildNodes;
 				for(int j=0; j<elements.Count; j++)
 				{
-					string key = (elements[j].ChildNodes[0]).InnerText;
+					string key = elements[j].ChildNodes[0].InnerText;
 					if(key.Length > 0)
 					{
-						string val = (elements[j].ChildNodes[1]).InnerText;
+						string val = elements[j].ChildNodes[1].InnerText;
 						missingDataElements[key] = val;
 					}
 				}
@@ -338,9 +338,7 @@ namespace RuleLabBREClient
 
 		private static void SaveXmlDoc(string filename, XmlDocument xmlDoc)
 		{
-			System.Text.Encoding utf8 = System.Text.Encoding.UTF8;
-
-			XmlTextWriter xmlWriter = new XmlTextWriter(filename, utf8);
+			XmlTextWriter xmlWriter = new XmlTextWriter(filename, Encoding.UTF8);
 			xmlWriter.Formatting = System.Xml.Formatting.Indented;
 			xmlWriter.WriteRaw("<?xml version=\"1.0\"?>");
 			
